@@ -338,7 +338,7 @@ private void CheckLauncherVersion()
 
     try
     {
-        string json = Util.HttpGetString("https://user.launcher.example/api/anonymous/program/SHARETOOL_PROGRAM_ID", 5);
+        string json = Util.HttpGetString(Globals.API_BASE + "/api/anonymous/program/SHARETOOL_PROGRAM_ID", 5);
                 // 服务器返回形如：{"idProgram":"...","programVersion":"version305",...}
                 remoteVer = SimpleJson.GetString(json, "programVersion");
         remoteVer = remoteVer != null ? remoteVer.Trim() : "";
@@ -447,7 +447,7 @@ private void StartShareTool()
     currentWorkerType = "sharetool";
     PrepareOverlay("Checking and preparing…");
 
-    string apiUrl = "https://user.launcher.example/api/anonymous/program/SHARETOOL_PROGRAM_ID";
+    string apiUrl = Globals.API_BASE + "/api/anonymous/program/SHARETOOL_PROGRAM_ID";
 
     WorkerShareTool worker = new WorkerShareTool(
         apiUrl,
@@ -462,7 +462,7 @@ private void Start6154Update()
     currentWorkerType = "upd6154";
     PrepareOverlay("Checking updater…");
 
-    string apiUrl = "https://user.launcher.example/api/anonymous/program/UPDATER_PROGRAM_ID";
+    string apiUrl = Globals.API_BASE + "/api/anonymous/program/UPDATER_PROGRAM_ID";
 
     Worker6154 worker = new Worker6154(apiUrl, delegate(WorkerEventKind kind, WorkerEvent e) { this.ReportFromWorker(kind, e); });
     Thread t = new Thread(worker.Run);

@@ -89,7 +89,7 @@ namespace CalbeVio
         }
 
         // 简单的 HTTP GET，失败返回 null
-        private static string HttpGet(string url, int timeoutSeconds)
+        internal static string HttpGet(string url, int timeoutSeconds)
         {
             try
             {
