@@ -244,18 +244,21 @@ namespace CalbeVio
 {
     if (e.Button == MouseButtons.Left)
     {
-        mouseDownPos = e.Location;
+        // The press may come from the overlay, which then holds the mouse capture: the grab point
+        // is kept in form coordinates, and the pressed control gets the move and up events.
+        Control pressed = (Control)sender;
+        mouseDownPos = this.PointToClient(pressed.PointToScreen(e.Location));
         // Move and up handlers are attached only while the left button is held, so ordinary mouse
         // movement never moves the window.
-        this.MouseMove += MainForm_MouseMove;
-        this.MouseUp   += MainForm_MouseUp;
+        pressed.MouseMove += MainForm_MouseMove;
+        pressed.MouseUp   += MainForm_MouseUp;
     }
 }
 private void MainForm_MouseMove(object sender, MouseEventArgs e)
 {
     if (e.Button == MouseButtons.Left)
     {
-        Point p = this.PointToScreen(e.Location);
+        Point p = ((Control)sender).PointToScreen(e.Location);
         // Subtracting the grab offset keeps the point first pressed under the cursor while
         // dragging.
         this.Location = new Point(p.X - mouseDownPos.X, p.Y - mouseDownPos.Y);
@@ -265,8 +268,8 @@ private void MainForm_MouseMove(object sender, MouseEventArgs e)
 private void MainForm_MouseUp(object sender, MouseEventArgs e)
 {
     // Detaching here pairs with the attach in MouseDown, so handlers do not pile up across drags.
-    this.MouseMove -= MainForm_MouseMove;
-    this.MouseUp   -= MainForm_MouseUp;
+    ((Control)sender).MouseMove -= MainForm_MouseMove;
+    ((Control)sender).MouseUp   -= MainForm_MouseUp;
 }
 
 protected override void OnPaint(PaintEventArgs e)

@@ -50,6 +50,17 @@ namespace CalbeVio.Tests
             Mouse(form, "OnMouseUp", 60, 40);
             Assert.Equal(new Point(start.X + 50, start.Y + 30), form.Location);
 
+            // Pressed on the overlay shown over a task, the drag goes on there and ends at the release.
+            Control overlay = (Control)typeof(MainForm)
+                .GetField("overlay", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            overlay.Visible = true;
+            Mouse(overlay, "OnMouseDown", 10, 10);
+            Mouse(overlay, "OnMouseMove", 60, 40);
+            Mouse(overlay, "OnMouseUp", 60, 40);
+            Mouse(form, "OnMouseMove", 90, 90);
+            Assert.Equal(new Point(start.X + 100, start.Y + 60), form.Location);
+            overlay.Visible = false;
+
             Click(form, "Exit");
             Assert.True(Pump(() => form.IsDisposed));
         }
@@ -245,10 +256,10 @@ namespace CalbeVio.Tests
             return false;
         }
 
-        private static void Mouse(Form form, string method, int x, int y)
+        private static void Mouse(Control control, string method, int x, int y)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(form, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+                .Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
         }
     }
 }
