@@ -20,10 +20,10 @@ namespace CalbeVio
         private Label textLabel;
         private Label versionLabel;
 
-        private AnimatedButton btnFunc1;
-        private AnimatedButton btnFunc2;
-        private AnimatedButton btnFunc3;
-        private AnimatedButton btnFunc4;
+        private AnimatedButton btnShareTool;
+        private AnimatedButton btn6154Update;
+        private AnimatedButton btnPatch;
+        private AnimatedButton btnErrorFix;
         private AnimatedButton btnClose;
 
         private Panel overlay;
@@ -109,39 +109,39 @@ namespace CalbeVio
             this.Controls.Add(versionLabel);
 
             // ===== 按钮区域 =====
-            btnFunc1 = new AnimatedButton();
-    btnFunc1.Text     = "ShareTool";
-    btnFunc1.Location = new Point(37, 216);
-    btnFunc1.Size     = new Size(190, 55);
-    btnFunc1.Click   += BtnFunc1_Click;
+            btnShareTool = new AnimatedButton();
+    btnShareTool.Text     = "ShareTool";
+    btnShareTool.Location = new Point(37, 216);
+    btnShareTool.Size     = new Size(190, 55);
+    btnShareTool.Click   += BtnShareTool_Click;
     
     // 修改字体大小
-    btnFunc1.Font = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
-            this.Controls.Add(btnFunc1);
+    btnShareTool.Font = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
+            this.Controls.Add(btnShareTool);
 
-            btnFunc2 = new AnimatedButton();
-            btnFunc2.Text     = "6154Update";
-            btnFunc2.Location = new Point(257, 216);
-            btnFunc2.Size     = new Size(190, 55);
-            btnFunc2.Click   += BtnFunc2_Click;
-            btnFunc2.Font     = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
-            this.Controls.Add(btnFunc2);
+            btn6154Update = new AnimatedButton();
+            btn6154Update.Text     = "6154Update";
+            btn6154Update.Location = new Point(257, 216);
+            btn6154Update.Size     = new Size(190, 55);
+            btn6154Update.Click   += Btn6154Update_Click;
+            btn6154Update.Font     = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
+            this.Controls.Add(btn6154Update);
 
-            btnFunc3 = new AnimatedButton();
-            btnFunc3.Text     = "Win Patch";
-            btnFunc3.Location = new Point(37, 301);
-            btnFunc3.Size     = new Size(190, 55);
-            btnFunc3.Click   += BtnFunc3_Click;
-            btnFunc3.Font     = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
-            this.Controls.Add(btnFunc3);
+            btnPatch = new AnimatedButton();
+            btnPatch.Text     = "Win Patch";
+            btnPatch.Location = new Point(37, 301);
+            btnPatch.Size     = new Size(190, 55);
+            btnPatch.Click   += BtnPatch_Click;
+            btnPatch.Font     = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
+            this.Controls.Add(btnPatch);
 
-            btnFunc4 = new AnimatedButton();
-            btnFunc4.Text     = "Error Fixes";
-            btnFunc4.Location = new Point(257, 304);
-            btnFunc4.Size     = new Size(190, 55);
-            btnFunc4.Click   += BtnFunc4_Click;
-            btnFunc4.Font     = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
-            this.Controls.Add(btnFunc4);
+            btnErrorFix = new AnimatedButton();
+            btnErrorFix.Text     = "Error Fixes";
+            btnErrorFix.Location = new Point(257, 304);
+            btnErrorFix.Size     = new Size(190, 55);
+            btnErrorFix.Click   += BtnErrorFix_Click;
+            btnErrorFix.Font     = new Font("Microsoft YaHei", 10f, FontStyle.Regular);
+            this.Controls.Add(btnErrorFix);
 
             btnClose = new AnimatedButton();
             btnClose.Text     = "Exit";
@@ -161,14 +161,14 @@ namespace CalbeVio
 {
     // Resize is hooked before the buttons are created, so a resize that fires during construction
     // must leave the label where it is.
-    if (textLabel == null || logoPicture == null || btnFunc1 == null)
+    if (textLabel == null || logoPicture == null || btnShareTool == null)
         return;
 
     // 水平居中
     textLabel.Left = (this.ClientSize.Width - textLabel.Width) / 2;
 
     int logoBottom = logoPicture.Bottom;       // 图片底部
-    int free       = btnFunc1.Top - logoBottom; // 到按钮顶部还剩多少
+    int free       = btnShareTool.Top - logoBottom; // 到按钮顶部还剩多少
 
     // The label sits midway in the gap between logo and buttons. With the logo ending at 149 (71 +
     // 78) and the first button at 216, the gap is 67; a 20 px label lands at 149 + 23 = 172.
@@ -396,29 +396,29 @@ private void OverlayOk_Click(object sender, EventArgs e)
 
         private void SetButtonsEnabled(bool enabled)
 {
-    btnFunc1.Enabled = enabled;
-    btnFunc2.Enabled = enabled;
-    btnFunc3.Enabled = enabled;
-    btnFunc4.Enabled = enabled;
+    btnShareTool.Enabled = enabled;
+    btn6154Update.Enabled = enabled;
+    btnPatch.Enabled = enabled;
+    btnErrorFix.Enabled = enabled;
     btnClose.Enabled = enabled;
 }
 
-private void BtnFunc1_Click(object sender, EventArgs e)
+private void BtnShareTool_Click(object sender, EventArgs e)
 {
     StartShareTool();
 }
 
-private void BtnFunc2_Click(object sender, EventArgs e)
+private void Btn6154Update_Click(object sender, EventArgs e)
 {
     Start6154Update();
 }
 
-private void BtnFunc3_Click(object sender, EventArgs e)
+private void BtnPatch_Click(object sender, EventArgs e)
 {
     StartPatch();
 }
 
-private void BtnFunc4_Click(object sender, EventArgs e)
+private void BtnErrorFix_Click(object sender, EventArgs e)
 {
     StartErrorFix();
 }
