@@ -104,8 +104,7 @@ namespace CalbeVio
                 req.Proxy = null;
                 req.UserAgent = "DORNEZA-IP-Location/1.0 (C#)";
 
-                using (System.Net.HttpWebResponse resp =
-                    (System.Net.HttpWebResponse)req.GetResponse())
+                using (System.Net.WebResponse resp = req.GetResponse())
                 using (System.IO.Stream stream = resp.GetResponseStream())
                 using (System.IO.StreamReader sr =
                     new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
