@@ -234,7 +234,7 @@ namespace CalbeVio
             overlayOk.Size = new Size(112, 44);
     // The OK button shares y = 97 with the progress track. Callers show only one of the two at a
     // time.
-    overlayOk.Location = new Point((boxW - 112) / 2, 97);
+    overlayOk.Location = new Point((boxW - overlayOk.Width) / 2, 97);
     overlayOk.Visible = false;
     overlayOk.Click += OverlayOk_Click;
     overlayBox.Controls.Add(overlayOk);
@@ -548,10 +548,10 @@ private void StartErrorFix()
                 {
                     // A per-event total wins over the stored one. With 250 of 1000 bytes on a 389
                     // px track, the bar is 389 * 0.25 = 97 px.
-                    long total2 = e.Total > 0 ? e.Total : workerTotal;
-                    if (total2 > 0)
+                    long total = e.Total > 0 ? e.Total : workerTotal;
+                    if (total > 0)
                     {
-                        double ratio = (double)e.Downloaded / (double)total2;
+                        double ratio = (double)e.Downloaded / total;
                         if (ratio < 0) ratio = 0;
                         if (ratio > 1.0) ratio = 1.0;
                         int w = (int)(overlayProgressBack.Width * ratio);
